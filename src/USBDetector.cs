@@ -56,8 +56,8 @@ namespace USBDetector
             {
                 string wmiQuery = "SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE '%VID_0525&PID_A49A%'";
                 ObjectQuery objectQuery = new ObjectQuery(wmiQuery);
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(objectQuery);
-                ManagementObjectCollection collection = searcher.Get();
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(objectQuery);
+                using ManagementObjectCollection collection = searcher.Get();
                 int count = collection.Count;
                 // Only this method updates IsConnected; the attach and removal events leave it
                 // unchanged.
@@ -110,9 +110,10 @@ namespace USBDetector
             }
             catch (Exception e)
             {
-                // Startup errors are only written to the console, and the connect watcher may
-                // already be running.
+                // Startup errors are only written to the console, and a watcher already running is
+                // stopped.
                 Console.WriteLine("Error {0}, at {1}", e.Message, e.StackTrace);
+                DeactivateDetectionOfNewDevices();
             }
         }
 

@@ -76,7 +76,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         internal ManagementObjectCollection(int count)
         {
@@ -84,6 +84,8 @@ namespace System.Management
         }
 
         public int Count { get; private set; }
+
+        public void Dispose() { }
     }
 
     public class ObjectQuery
@@ -96,7 +98,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly ObjectQuery query;
 
@@ -118,6 +120,8 @@ namespace System.Management
             return new ManagementObjectCollection(ManagementBaseObject.List(m.Groups[1].Value).Values
                 .Count(o => !m.Groups[2].Success || like.IsMatch(o.GetPropertyValue(m.Groups[2].Value).ToString())));
         }
+
+        public void Dispose() { }
     }
 
     public class ConnectionOptions
