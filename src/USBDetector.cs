@@ -97,7 +97,7 @@ namespace USBDetector
                 // removal can be reported up to about a second late.
                 watcher.WithinInterval = new TimeSpan(0, 0, 1);
                 deviceConnectedWatcher = new ManagementEventWatcher(scope, watcher);
-                deviceConnectedWatcher.EventArrived += new EventArrivedEventHandler(deviceConnectingWatcher_EventArrived);
+                deviceConnectedWatcher.EventArrived += new EventArrivedEventHandler(deviceConnectedWatcher_EventArrived);
                 deviceConnectedWatcher.Start();
 
                 var watcher2 = new WqlEventQuery();
@@ -145,7 +145,7 @@ namespace USBDetector
             }
         }
 
-        private void deviceConnectingWatcher_EventArrived(object sender, EventArrivedEventArgs e)
+        private void deviceConnectedWatcher_EventArrived(object sender, EventArrivedEventArgs e)
         {
             try
             {
