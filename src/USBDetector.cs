@@ -46,8 +46,6 @@ namespace USBDetector
         private ManagementEventWatcher deviceConnectedWatcher = null;
         private ManagementEventWatcher deviceDisconnectedWatcher = null;
 
-        private bool once = true;
-
         public UsbWatcher() { }
 
         public void CheckConnectedDevices()
@@ -58,10 +56,9 @@ namespace USBDetector
                 ObjectQuery objectQuery = new ObjectQuery(wmiQuery);
                 using ManagementObjectSearcher searcher = new ManagementObjectSearcher(objectQuery);
                 using ManagementObjectCollection collection = searcher.Get();
-                int count = collection.Count;
                 // Only this method updates IsConnected; the attach and removal events leave it
                 // unchanged.
-                IsConnected = count > 0;
+                IsConnected = collection.Count > 0;
             }
             catch (ManagementException ex)
             {
@@ -149,7 +146,6 @@ namespace USBDetector
         {
             try
             {
-                var previousDeviceName = string.Empty;
                 var deviceName = string.Empty;
 
                 foreach (PropertyData pd in e.NewEvent.Properties)
