@@ -85,23 +85,23 @@ namespace USBDetector
 
             try
             {
-                var watcher = new WqlEventQuery();
-                watcher.EventClassName = "__InstanceCreationEvent";
+                var connectedQuery = new WqlEventQuery();
+                connectedQuery.EventClassName = "__InstanceCreationEvent";
                 // Matches every Plug and Play device; the handlers filter for DEVICE_ID
                 // themselves.
-                watcher.Condition = @"TargetInstance ISA 'Win32_PnPEntity'";
+                connectedQuery.Condition = @"TargetInstance ISA 'Win32_PnPEntity'";
                 // Win32_PnPEntity changes are found by WMI polling at this interval, so attach and
                 // removal can be reported up to about a second late.
-                watcher.WithinInterval = new TimeSpan(0, 0, 1);
-                deviceConnectedWatcher = new ManagementEventWatcher(scope, watcher);
+                connectedQuery.WithinInterval = new TimeSpan(0, 0, 1);
+                deviceConnectedWatcher = new ManagementEventWatcher(scope, connectedQuery);
                 deviceConnectedWatcher.EventArrived += new EventArrivedEventHandler(deviceConnectedWatcher_EventArrived);
                 deviceConnectedWatcher.Start();
 
-                var watcher2 = new WqlEventQuery();
-                watcher2.EventClassName = "__InstanceDeletionEvent";
-                watcher2.Condition = @"TargetInstance ISA 'Win32_PnPEntity'";
-                watcher2.WithinInterval = new TimeSpan(0, 0, 1);
-                deviceDisconnectedWatcher = new ManagementEventWatcher(scope, watcher2);
+                var disconnectedQuery = new WqlEventQuery();
+                disconnectedQuery.EventClassName = "__InstanceDeletionEvent";
+                disconnectedQuery.Condition = @"TargetInstance ISA 'Win32_PnPEntity'";
+                disconnectedQuery.WithinInterval = new TimeSpan(0, 0, 1);
+                deviceDisconnectedWatcher = new ManagementEventWatcher(scope, disconnectedQuery);
                 deviceDisconnectedWatcher.EventArrived += new EventArrivedEventHandler(deviceDisconnectedWatcher_EventArrived);
                 deviceDisconnectedWatcher.Start();
             }
